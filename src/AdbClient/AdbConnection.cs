@@ -1,0 +1,416 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using CleanShieldTV;
+using Resources;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+
+namespace AdbClient
+{
+    internal sealed class AdbConnection
+    {
+        private sealed class AdbMessage
+        {
+            internal uint Command;
+
+            internal uint Arg0;
+
+            internal uint Arg1;
+
+            internal byte[] Payload;
+        }
+
+        internal const int DefaultPort = 5555;
+
+        private static readonly object KeyLock = new object();
+
+        /// <summary>
+        /// DER DigestInfo header for SHA-1; the device's token is appended after it as if it were
+        /// already the 20-byte digest.
+        /// </summary>
+        private static readonly byte[] Sha1DigestInfoPrefix = new byte[15]
+        {
+            48,
+            33,
+            48,
+            9,
+            6,
+            5,
+            43,
+            14,
+            3,
+            2,
+            26,
+            5,
+            0,
+            4,
+            20
+        };
+
+        private readonly Func<string> loadKey;
+
+        private readonly Action<string> saveKey;
+
+        private readonly string identity;
+
+        private readonly int approvalTimeoutMs;
+
+        /// <summary>
+        /// Command values are four ASCII letters read as a little-endian uint.
+        /// </summary>
+        private const uint CommandConnect = 1314410051u;
+
+        private const uint CommandAuth = 1213486401u;
+
+        private const uint CommandOpen = 1313165391u;
+
+        private const uint CommandOkay = 1497451343u;
+
+        private const uint CommandClose = 1163086915u;
+
+        private const uint CommandWrite = 1163154007u;
+
+        private const uint CommandStartTls = 1397511251u;
+
+        private const uint LocalId = 1u;
+
+        private const uint AuthSignature = 2u;
+
+        private const uint AuthRsaPublicKey = 3u;
+
+        /// <summary>
+        /// Protocol version 0x01000000 is sent as arg0 of the connect message.
+        /// </summary>
+        private const uint ProtocolVersion = 16777216u;
+
+        /// <summary>
+        /// Largest payload this side accepts, advertised to the device in the connect message.
+        /// </summary>
+        private const uint MaxPayload = 4096u;
+
+        private const uint AuthToken = 1u;
+
+        private const int MaxOutputBytes = 524288;
+
+        private const int ConnectTimeoutMs = 6000;
+
+        private const int IoTimeoutMs = 8000;
+
+        internal const int DefaultApprovalTimeoutMs = 60000;
+
+        internal AdbConnection(Func<string> loadKey, Action<string> saveKey, string identity, int approvalTimeoutMs = 60000)
+        {
+            this.loadKey = loadKey;
+            this.saveKey = saveKey;
+            this.identity = identity;
+            this.approvalTimeoutMs = approvalTimeoutMs;
+        }
+
+        /// <summary>
+        /// A new TCP connection is opened, authenticated and closed for each command;
+        /// approvalRequested tells the caller whether an on-screen prompt was triggered.
+        /// </summary>
+        internal string RunCommand(string host, int port, string command, bool allowApprovalPrompt, out bool approvalRequested)
+        {
+            approvalRequested = false;
+            // The key is loaded or created before connecting, so a key error is thrown before any
+            // network activity.
+            RsaPrivateCrtKeyParameters adbKey = GetOrCreateKey();
+            TcpClient val = null;
+            try
+            {
+                val = Connect(host, port);
+                NetworkStream stream = val.GetStream();
+                stream.ReadTimeout = 8000;
+                stream.WriteTimeout = 8000;
+                // Runs with the 8 s timeout until a public key is offered; after that the read
+                // timeout may have been raised to approvalTimeoutMs.
+                Handshake(stream, adbKey, allowApprovalPrompt, ref approvalRequested, out var _);
+                // Puts the timeout back to 8 s in case the handshake raised it for the approval
+                // wait.
+                stream.ReadTimeout = 8000;
+                return ExecuteShell(stream, command);
+            }
+            catch (AdbException)
+            {
+                throw;
+            }
+            catch (SocketException ex)
+            {
+                throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString135() + ex.Message);
+            }
+            catch (IOException ex2)
+            {
+                // A read timeout after the public key was sent is taken as the user not accepting
+                // the prompt in time, not as a network failure.
+                if (approvalRequested)
+                    throw new AdbException(AdbFailure.NotApproved, StringTable.CachedString136());
+                throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString137() + ex2.Message);
+            }
+            finally
+            {
+                if ((object)val != null)
+                {
+                    try
+                    {
+                        val.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Flow: connect, sign the first token, and on a second token offer the public key so the
+        /// device shows an approval prompt. The device's connect reply ends it successfully.
+        /// </summary>
+        private void Handshake(Stream stream, RsaPrivateCrtKeyParameters key, bool allowApprovalPrompt, ref bool approvalRequested, out bool gotResponse)
+        {
+            gotResponse = false;
+            WriteMessage(stream, 1314410051u, ProtocolVersion, MaxPayload, Encoding.ASCII.GetBytes(StringTable.CachedString138()));
+            bool signatureSent = false;
+            // Caps the exchange at 8 replies so a device that keeps sending tokens cannot loop
+            // forever.
+            for (int attempt = 0; attempt < 8; attempt++)
+            {
+                AdbMessage message = ReadMessage(stream);
+                gotResponse = true;
+                // A connect reply means the device accepted us, either through the signature or
+                // through an approved key.
+                if (message.Command == 1314410051u)
+                    return;
+                // TLS pairing is not supported, so it is reported as a protocol failure.
+                if (message.Command == CommandStartTls)
+                    throw new AdbException(AdbFailure.Protocol, StringTable.CachedString139());
+                if (message.Command != 1213486401u || message.Arg0 != 1u)
+                    throw new AdbException(AdbFailure.Protocol, StringTable.CachedString140());
+                if (!signatureSent)
+                {
+                    signatureSent = true;
+                    WriteMessage(stream, 1213486401u, AuthSignature, 0u, SignToken(key, message.Payload));
+                    continue;
+                }
+                // A token after the key was already offered means the prompt was declined or
+                // dismissed.
+                if (approvalRequested)
+                    throw new AdbException(AdbFailure.NotApproved, StringTable.CachedString141());
+                // A second token means the signature was not recognised. Without permission to
+                // prompt, the caller is told approval is needed.
+                if (!allowApprovalPrompt)
+                    throw new AdbException(AdbFailure.NeedsApproval, StringTable.CachedString142());
+                approvalRequested = true;
+                // The user needs time to answer the on-screen prompt, so the read waits up to
+                // approvalTimeoutMs.
+                if (stream.CanTimeout)
+                    stream.ReadTimeout = approvalTimeoutMs;
+                WriteMessage(stream, 1213486401u, AuthRsaPublicKey, 0u, Encoding.ASCII.GetBytes(BuildPublicKey(key, identity) + StringTable.CachedString143()));
+            }
+            throw new AdbException(AdbFailure.Protocol, StringTable.CachedString144());
+        }
+
+        private static string ExecuteShell(Stream stream, string command)
+        {
+            // Opens a single stream with local id 1. Each WRITE is acknowledged with OKAY, and the
+            // remote id is taken from the device's replies.
+            WriteMessage(stream, 1313165391u, LocalId, 0u, Encoding.UTF8.GetBytes(StringTable.CachedString145() + command + StringTable.CachedString143()));
+            MemoryStream memoryStream = new MemoryStream();
+            uint num = 0u;
+            AdbMessage message;
+            while (true)
+            {
+                message = ReadMessage(stream);
+                if (message.Command == 1497451343u)
+                {
+                    num = message.Arg0;
+                    continue;
+                }
+                if (message.Command != 1163154007u)
+                    break;
+                num = message.Arg0;
+                // Output is capped at 512 KiB. The check runs before appending, so the buffer
+                // never goes past the cap.
+                if ((long)(memoryStream.Length + message.Payload.Length) > 524288L)
+                    throw new AdbException(AdbFailure.Protocol, StringTable.CachedString146());
+                memoryStream.Write(message.Payload, 0, message.Payload.Length);
+                WriteMessage(stream, 1497451343u, LocalId, num, null);
+            }
+            if (message.Command == 1163086915u)
+            {
+                // Echoes the close back. If the device's close carries remote id 0, the last id
+                // seen from OKAY or WRITE is used.
+                WriteMessage(stream, 1163086915u, LocalId, (message.Arg0 != 0) ? message.Arg0 : num, null);
+                return Encoding.UTF8.GetString(memoryStream.ToArray());
+            }
+            throw new AdbException(AdbFailure.Protocol, StringTable.CachedString147());
+        }
+
+        private static TcpClient Connect(string host, int port)
+        {
+            TcpClient val = new TcpClient();
+            try
+            {
+                IAsyncResult val2 = val.BeginConnect(host, port, null, null);
+                // TcpClient has no connect timeout, so the async connect is waited on for 6 s; on
+                // timeout the catch below closes the socket.
+                if (!val2.AsyncWaitHandle.WaitOne(6000))
+                    throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString148() + port + StringTable.CachedString149());
+                val.EndConnect(val2);
+                val.NoDelay = true;
+                return val;
+            }
+            catch (Exception)
+            {
+                try
+                {
+                    val.Close();
+                }
+                catch (Exception)
+                {
+                }
+                throw;
+            }
+        }
+
+        private static void WriteMessage(Stream stream, uint command, uint arg0, uint arg1, byte[] payload)
+        {
+            payload = payload ?? new byte[0];
+            uint num = 0u;
+            byte[] array;
+            // The checksum is the unsigned sum of the payload bytes, wrapping on overflow. Payload
+            // 01 02 gives 3.
+            foreach (byte value in payload) num += (uint)value;
+
+            // A 24-byte header holds six little-endian uints: command, arg0, arg1, length,
+            // checksum and the magic (command XOR 0xFFFFFFFF).
+            array = new byte[checked(24 + payload.Length)];
+            WriteUInt32(array, 0, command);
+            WriteUInt32(array, 4, arg0);
+            WriteUInt32(array, 8, arg1);
+            WriteUInt32(array, 12, (uint)payload.Length);
+            WriteUInt32(array, 16, num);
+            WriteUInt32(array, 20, command ^ uint.MaxValue);
+            Buffer.BlockCopy(payload, 0, array, 24, payload.Length);
+            stream.Write(array, 0, array.Length);
+            stream.Flush();
+        }
+
+        private static AdbMessage ReadMessage(Stream stream)
+        {
+            byte[] array = ReadExactly(stream, 24);
+            AdbMessage val = new AdbMessage();
+            // BitConverter follows the machine's byte order, which matches the little-endian wire
+            // format only on little-endian hosts.
+            val.Command = BitConverter.ToUInt32(array, 0);
+            val.Arg0 = BitConverter.ToUInt32(array, 4);
+            val.Arg1 = BitConverter.ToUInt32(array, 8);
+            uint num = BitConverter.ToUInt32(array, 12);
+            // The incoming checksum is not checked. The magic must match, and payloads are capped
+            // at 1 MiB, which also keeps the int cast non-negative.
+            if (BitConverter.ToUInt32(array, 20) != (val.Command ^ uint.MaxValue) || num > 1048576)
+                throw new AdbException(AdbFailure.Protocol, StringTable.CachedString150());
+            val.Payload = ReadExactly(stream, (int)num);
+            return val;
+        }
+
+        private static byte[] ReadExactly(Stream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            int num = 0;
+            while (num < count)
+            {
+                int num2 = stream.Read(buffer, num, count - num);
+                if (num2 <= 0)
+                    throw new EndOfStreamException(StringTable.CachedString151());
+                num += num2;
+            }
+            return buffer;
+        }
+
+        private static void WriteUInt32(byte[] buffer, int offset, uint value)
+        {
+            buffer[offset] = (byte)value;
+            buffer[offset + 1] = (byte)(value >> 8);
+            buffer[offset + 2] = (byte)(value >> 16);
+            buffer[offset + 3] = (byte)(value >> 24);
+        }
+
+        private RsaPrivateCrtKeyParameters GetOrCreateKey()
+        {
+            // The lock is static, so two connections created together do not each generate and
+            // save a different key.
+            lock (KeyLock)
+            {
+                string text = loadKey();
+                // The stored key is base64 of a DER PKCS#8 PrivateKeyInfo, the same format saveKey
+                // receives below.
+                if (!string.IsNullOrWhiteSpace(text))
+                    return (RsaPrivateCrtKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(text.Trim()));
+                Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator rsaKeyPairGenerator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+                // 2048-bit RSA with exponent 65537. BuildPublicKey depends on a 256-byte modulus.
+                rsaKeyPairGenerator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537L), new SecureRandom(), 2048, 100));
+                AsymmetricCipherKeyPair val = rsaKeyPairGenerator.GenerateKeyPair();
+                saveKey(Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(val.Private).GetDerEncoded()));
+                return (RsaPrivateCrtKeyParameters)val.Private;
+            }
+        }
+
+        private static byte[] SignToken(RsaPrivateCrtKeyParameters key, byte[] token)
+        {
+            byte[] array = new byte[Sha1DigestInfoPrefix.Length + token.Length];
+            Buffer.BlockCopy(Sha1DigestInfoPrefix, 0, array, 0, Sha1DigestInfoPrefix.Length);
+            Buffer.BlockCopy(token, 0, array, Sha1DigestInfoPrefix.Length, token.Length);
+            // PKCS#1 v1.5 type-1 padding around the DigestInfo gives a standard RSA SHA-1
+            // signature over the token.
+            Pkcs1Encoding pkcs1Encoding = new Pkcs1Encoding(new RsaBlindedEngine());
+            pkcs1Encoding.Init(true, new ParametersWithRandom(key, new SecureRandom()));
+            return pkcs1Encoding.ProcessBlock(array, 0, array.Length);
+        }
+
+        private static string BuildPublicKey(RsaPrivateCrtKeyParameters key, string name)
+        {
+            // Builds the 524-byte public key blob: word count 64, n0inv, modulus, R² mod n, then
+            // the exponent. Numbers are little-endian, and the key name follows the base64.
+            BigInteger val = BigInteger.One.ShiftLeft(32);
+            BigInteger modulus = key.Modulus;
+            // n0inv is -(n^-1) mod 2^32, taken from the modulus's low 32 bits, for Montgomery
+            // multiplication.
+            uint num = (uint)val.Subtract(modulus.Mod(val).ModInverse(val)).LongValue;
+            // R = 2^2048, so R² = 2^4096 reduced mod n.
+            BigInteger val2 = BigInteger.One.ShiftLeft(4096).Mod(modulus);
+            byte[] array = new byte[524];
+            WriteUInt32(array, 0, 64u);
+            WriteUInt32(array, 4, num);
+            WriteBigIntegerLittleEndian(array, 8, 256, modulus);
+            WriteBigIntegerLittleEndian(array, 264, 256, val2);
+            WriteUInt32(array, 520, (uint)key.PublicExponent.IntValue);
+            return Convert.ToBase64String(array) + StringTable.CachedString62() + name;
+        }
+
+        private static void WriteBigIntegerLittleEndian(byte[] buffer, int offset, int length, BigInteger value)
+        {
+            byte[] array = value.ToByteArrayUnsigned();
+            // Reverses the big-endian bytes into little-endian order. Shorter values leave the
+            // upper bytes zero; longer values are cut off at length.
+            for (int k = 0; k < array.Length && k < length; k++)
+            {
+                buffer[offset + k] = array[array.Length - 1 - k];
+            }
+        }
+    }
+}
