@@ -102,7 +102,7 @@ namespace AdbClient
             // The POST is given a timeout of 15 as an argument. The status, body and error are
             // copied straight into the result with no interpretation, leaving the validator to
             // decide what counts as failure.
-            HttpHelper.ex(StringTable.CachedString6(), url, StringTable.CachedString413(), StringTable.CachedString414(), StringTable.CachedString414(), Encoding.UTF8.GetBytes(body), 15, false, out statusCode, out responseBody, out error);
+            HttpHelper.Send(StringTable.CachedString6(), url, StringTable.CachedString413(), StringTable.CachedString414(), StringTable.CachedString414(), Encoding.UTF8.GetBytes(body), 15, false, out statusCode, out responseBody, out error);
             LicenseValidator.HttpResult result = default(LicenseValidator.HttpResult);
             result.StatusCode = statusCode;
             result.Body = responseBody;
