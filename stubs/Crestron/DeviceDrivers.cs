@@ -71,12 +71,9 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         public ConfigurableDriverEntity(string controllerId, DriverEntity entity, ConfigurationController configurationController)
         {
-            ControllerId = controllerId;
             Entity = entity;
             ConfigurationController = configurationController;
         }
-
-        internal string ControllerId { get; }
 
         internal DriverEntity Entity { get; }
 

@@ -191,7 +191,7 @@ namespace Stubs
 
         private sealed class Message
         {
-            internal uint Command, Arg0, Arg1;
+            internal uint Command, Arg0;
             internal byte[] Payload;
         }
 
@@ -204,7 +204,6 @@ namespace Stubs
             {
                 Command = BitConverter.ToUInt32(header, 0),
                 Arg0 = BitConverter.ToUInt32(header, 4),
-                Arg1 = BitConverter.ToUInt32(header, 8),
             };
             uint length = BitConverter.ToUInt32(header, 12);
             if (BitConverter.ToUInt32(header, 20) != (message.Command ^ 0xFFFFFFFF))
