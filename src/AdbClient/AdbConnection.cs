@@ -131,6 +131,7 @@ namespace AdbClient
             // network activity.
             RsaPrivateCrtKeyParameters adbKey = GetOrCreateKey();
             TcpClient val = null;
+            bool handshakeDone = false;
             try
             {
                 val = Connect(host, port);
@@ -140,6 +141,7 @@ namespace AdbClient
                 // Runs with the 8 s timeout until a public key is offered; after that the read
                 // timeout may have been raised to approvalTimeoutMs.
                 Handshake(stream, adbKey, allowApprovalPrompt, ref approvalRequested, out var _);
+                handshakeDone = true;
                 // Puts the timeout back to 8 s in case the handshake raised it for the approval
                 // wait.
                 stream.ReadTimeout = 8000;
@@ -155,9 +157,9 @@ namespace AdbClient
             }
             catch (IOException ex2)
             {
-                // A read timeout after the public key was sent is taken as the user not accepting
-                // the prompt in time, not as a network failure.
-                if (approvalRequested)
+                // A read timeout after the public key was sent and before the device's answer is
+                // taken as the user not accepting the prompt in time, not as a network failure.
+                if (approvalRequested && !handshakeDone)
                     throw new AdbException(AdbFailure.NotApproved, StringTable.CachedString136());
                 throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString137() + ex2.Message);
             }
