@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
+using Crestron.SimplSharp.CrestronIO;
 using Resources;
 
 namespace AdbClient
@@ -31,7 +33,7 @@ namespace AdbClient
                 try {
                     // An existing target is never overwritten. A copy happens only when the target
                     // is missing and the source is present.
-                    if (!Crestron.SimplSharp.CrestronIO.File.Exists(target) && Crestron.SimplSharp.CrestronIO.File.Exists(source)) {
+                    if (!File.Exists(target) && File.Exists(source)) {
                         string ledgerPath = root + StringTable.CachedString124();
                         string ledger = ReadText(ledgerPath) ?? string.Empty;
                         // Paths in the ledger are compared trimmed and without regard to case.
@@ -41,7 +43,7 @@ namespace AdbClient
                             EnsureParentDirectory(target);
                             // The copy is made before the ledger entry, so a failure between them
                             // leaves the source unrecorded and it is copied again on a later run.
-                            Crestron.SimplSharp.CrestronIO.File.Copy(source, target);
+                            File.Copy(source, target);
                             // The whole ledger is rewritten with the new path appended, under the
                             // lock, so concurrent callers cannot lose each other's entries.
                             WriteText(ledgerPath, ledger + source + StringTable.CachedString98());   // recorded so the copy is not repeated
@@ -80,26 +82,26 @@ namespace AdbClient
 
         /// <summary>Whether a shared file exists.</summary>
         internal static bool FileExists(string path) {
-            return Crestron.SimplSharp.CrestronIO.File.Exists(path);
+            return File.Exists(path);
         }
 
         /// <summary>Last-write time of a shared file; MinValue when the file does not
         /// exist.</summary>
         /// <returns>The last modification time, or MinValue when the file is absent.</returns>
         internal static DateTime GetLastWriteTime(string path) {
-            if (!Crestron.SimplSharp.CrestronIO.File.Exists(path)) {
+            if (!File.Exists(path)) {
                 return DateTime.MinValue;
             }
-            return Crestron.SimplSharp.CrestronIO.File.GetLastWriteTime(path);
+            return File.GetLastWriteTime(path);
         }
 
         /// <summary>Text of a shared file, or null when it does not exist.</summary>
         /// <returns>The text content, or null when the file does not exist.</returns>
         internal static string ReadText(string path) {
-            if (!Crestron.SimplSharp.CrestronIO.File.Exists(path)) {
+            if (!File.Exists(path)) {
                 return null;
             }
-            using (Crestron.SimplSharp.CrestronIO.StreamReader reader = new Crestron.SimplSharp.CrestronIO.StreamReader(path, System.Text.Encoding.UTF8)) {
+            using (StreamReader reader = new StreamReader(path, Encoding.UTF8)) {
                 return reader.ReadToEnd();
             }
         }
@@ -107,15 +109,15 @@ namespace AdbClient
         /// <summary>Writes a shared file whole (creating the path as needed).</summary>
         internal static void WriteText(string path, string text) {
             EnsureParentDirectory(path);
-            using (Crestron.SimplSharp.CrestronIO.StreamWriter writer = new Crestron.SimplSharp.CrestronIO.StreamWriter(path, false, new System.Text.UTF8Encoding(false))) {
+            using (StreamWriter writer = new StreamWriter(path, false, new UTF8Encoding(false))) {
                 writer.Write(text);
             }
         }
 
         /// <summary>Deletes a shared file; a no-op when it does not exist.</summary>
         internal static void DeleteFileIfExists(string path) {
-            if (Crestron.SimplSharp.CrestronIO.File.Exists(path)) {
-                Crestron.SimplSharp.CrestronIO.File.Delete(path);
+            if (File.Exists(path)) {
+                File.Delete(path);
             }
         }
 
@@ -126,8 +128,8 @@ namespace AdbClient
                 return;
             }
             string directory = path.Substring(0, separator);
-            if (!Crestron.SimplSharp.CrestronIO.Directory.Exists(directory)) {
-                Crestron.SimplSharp.CrestronIO.Directory.CreateDirectory(directory);
+            if (!Directory.Exists(directory)) {
+                Directory.CreateDirectory(directory);
             }
         }
 
