@@ -112,7 +112,7 @@ namespace AdbClient
 
         internal const int DefaultApprovalTimeoutMs = 60000;
 
-        internal AdbConnection(Func<string> loadKey, Action<string> saveKey, string identity, int approvalTimeoutMs = 60000)
+        internal AdbConnection(Func<string> loadKey, Action<string> saveKey, string identity, int approvalTimeoutMs = DefaultApprovalTimeoutMs)
         {
             this.loadKey = loadKey;
             this.saveKey = saveKey;
@@ -136,15 +136,15 @@ namespace AdbClient
             {
                 val = Connect(host, port);
                 NetworkStream stream = val.GetStream();
-                stream.ReadTimeout = 8000;
-                stream.WriteTimeout = 8000;
+                stream.ReadTimeout = IoTimeoutMs;
+                stream.WriteTimeout = IoTimeoutMs;
                 // Runs with the 8 s timeout until a public key is offered; after that the read
                 // timeout may have been raised to approvalTimeoutMs.
                 Handshake(stream, adbKey, allowApprovalPrompt, ref approvalRequested, out var _);
                 handshakeDone = true;
                 // Puts the timeout back to 8 s in case the handshake raised it for the approval
                 // wait.
-                stream.ReadTimeout = 8000;
+                stream.ReadTimeout = IoTimeoutMs;
                 return ExecuteShell(stream, command);
             }
             catch (AdbException)
@@ -185,7 +185,7 @@ namespace AdbClient
         private void Handshake(Stream stream, RsaPrivateCrtKeyParameters key, bool allowApprovalPrompt, ref bool approvalRequested, out bool gotResponse)
         {
             gotResponse = false;
-            WriteMessage(stream, 1314410051u, ProtocolVersion, MaxPayload, Encoding.ASCII.GetBytes(StringTable.CachedString138()));
+            WriteMessage(stream, CommandConnect, ProtocolVersion, MaxPayload, Encoding.ASCII.GetBytes(StringTable.CachedString138()));
             bool signatureSent = false;
             // Caps the exchange at 8 replies so a device that keeps sending tokens cannot loop
             // forever.
@@ -195,17 +195,17 @@ namespace AdbClient
                 gotResponse = true;
                 // A connect reply means the device accepted us, either through the signature or
                 // through an approved key.
-                if (message.Command == 1314410051u)
+                if (message.Command == CommandConnect)
                     return;
                 // TLS pairing is not supported, so it is reported as a protocol failure.
                 if (message.Command == CommandStartTls)
                     throw new AdbException(AdbFailure.Protocol, StringTable.CachedString139());
-                if (message.Command != 1213486401u || message.Arg0 != 1u)
+                if (message.Command != CommandAuth || message.Arg0 != AuthToken)
                     throw new AdbException(AdbFailure.Protocol, StringTable.CachedString140());
                 if (!signatureSent)
                 {
                     signatureSent = true;
-                    WriteMessage(stream, 1213486401u, AuthSignature, 0u, SignToken(key, message.Payload));
+                    WriteMessage(stream, CommandAuth, AuthSignature, 0u, SignToken(key, message.Payload));
                     continue;
                 }
                 // A token after the key was already offered means the prompt was declined or
@@ -221,7 +221,7 @@ namespace AdbClient
                 // approvalTimeoutMs.
                 if (stream.CanTimeout)
                     stream.ReadTimeout = approvalTimeoutMs;
-                WriteMessage(stream, 1213486401u, AuthRsaPublicKey, 0u, Encoding.ASCII.GetBytes(BuildPublicKey(key, identity) + StringTable.CachedString143()));
+                WriteMessage(stream, CommandAuth, AuthRsaPublicKey, 0u, Encoding.ASCII.GetBytes(BuildPublicKey(key, identity) + StringTable.CachedString143()));
             }
             throw new AdbException(AdbFailure.Protocol, StringTable.CachedString144());
         }
@@ -230,33 +230,33 @@ namespace AdbClient
         {
             // Opens a single stream with local id 1. Each WRITE is acknowledged with OKAY, and the
             // remote id is taken from the device's replies.
-            WriteMessage(stream, 1313165391u, LocalId, 0u, Encoding.UTF8.GetBytes(StringTable.CachedString145() + command + StringTable.CachedString143()));
+            WriteMessage(stream, CommandOpen, LocalId, 0u, Encoding.UTF8.GetBytes(StringTable.CachedString145() + command + StringTable.CachedString143()));
             MemoryStream memoryStream = new MemoryStream();
             uint num = 0u;
             AdbMessage message;
             while (true)
             {
                 message = ReadMessage(stream);
-                if (message.Command == 1497451343u)
+                if (message.Command == CommandOkay)
                 {
                     num = message.Arg0;
                     continue;
                 }
-                if (message.Command != 1163154007u)
+                if (message.Command != CommandWrite)
                     break;
                 num = message.Arg0;
                 // Output is capped at 512 KiB. The check runs before appending, so the buffer
                 // never goes past the cap.
-                if ((long)(memoryStream.Length + message.Payload.Length) > 524288L)
+                if (memoryStream.Length + message.Payload.Length > MaxOutputBytes)
                     throw new AdbException(AdbFailure.Protocol, StringTable.CachedString146());
                 memoryStream.Write(message.Payload, 0, message.Payload.Length);
-                WriteMessage(stream, 1497451343u, LocalId, num, null);
+                WriteMessage(stream, CommandOkay, LocalId, num, null);
             }
-            if (message.Command == 1163086915u)
+            if (message.Command == CommandClose)
             {
                 // Echoes the close back. If the device's close carries remote id 0, the last id
                 // seen from OKAY or WRITE is used.
-                WriteMessage(stream, 1163086915u, LocalId, (message.Arg0 != 0) ? message.Arg0 : num, null);
+                WriteMessage(stream, CommandClose, LocalId, (message.Arg0 != 0) ? message.Arg0 : num, null);
                 return Encoding.UTF8.GetString(memoryStream.ToArray());
             }
             throw new AdbException(AdbFailure.Protocol, StringTable.CachedString147());
@@ -270,7 +270,7 @@ namespace AdbClient
                 IAsyncResult val2 = val.BeginConnect(host, port, null, null);
                 // TcpClient has no connect timeout, so the async connect is waited on for 6 s; on
                 // timeout the catch below closes the socket.
-                if (!val2.AsyncWaitHandle.WaitOne(6000))
+                if (!val2.AsyncWaitHandle.WaitOne(ConnectTimeoutMs))
                     throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString148() + port + StringTable.CachedString149());
                 val.EndConnect(val2);
                 val.NoDelay = true;
