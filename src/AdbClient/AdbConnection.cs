@@ -4,20 +4,14 @@ using System.Net.Sockets;
 using System.Text;
 using CleanShieldTV;
 using Resources;
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.X9;
-using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace AdbClient
 {
@@ -130,12 +124,12 @@ namespace AdbClient
             // The key is loaded or created before connecting, so a key error is thrown before any
             // network activity.
             RsaPrivateCrtKeyParameters adbKey = GetOrCreateKey();
-            TcpClient val = null;
+            TcpClient client = null;
             bool handshakeDone = false;
             try
             {
-                val = Connect(host, port);
-                NetworkStream stream = val.GetStream();
+                client = Connect(host, port);
+                NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = IoTimeoutMs;
                 stream.WriteTimeout = IoTimeoutMs;
                 // Runs with the 8 s timeout until a public key is offered; after that the read
@@ -155,21 +149,21 @@ namespace AdbClient
             {
                 throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString135() + ex.Message);
             }
-            catch (IOException ex2)
+            catch (IOException ex)
             {
                 // A read timeout after the public key was sent and before the device's answer is
                 // taken as the user not accepting the prompt in time, not as a network failure.
                 if (approvalRequested && !handshakeDone)
                     throw new AdbException(AdbFailure.NotApproved, StringTable.CachedString136());
-                throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString137() + ex2.Message);
+                throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString137() + ex.Message);
             }
             finally
             {
-                if ((object)val != null)
+                if (client != null)
                 {
                     try
                     {
-                        val.Close();
+                        client.Close();
                     }
                     catch (Exception)
                     {
@@ -232,31 +226,31 @@ namespace AdbClient
             // remote id is taken from the device's replies.
             WriteMessage(stream, CommandOpen, LocalId, 0u, Encoding.UTF8.GetBytes(StringTable.CachedString145() + command + StringTable.CachedString143()));
             MemoryStream memoryStream = new MemoryStream();
-            uint num = 0u;
+            uint remoteId = 0u;
             AdbMessage message;
             while (true)
             {
                 message = ReadMessage(stream);
                 if (message.Command == CommandOkay)
                 {
-                    num = message.Arg0;
+                    remoteId = message.Arg0;
                     continue;
                 }
                 if (message.Command != CommandWrite)
                     break;
-                num = message.Arg0;
+                remoteId = message.Arg0;
                 // Output is capped at 512 KiB. The check runs before appending, so the buffer
                 // never goes past the cap.
                 if (memoryStream.Length + message.Payload.Length > MaxOutputBytes)
                     throw new AdbException(AdbFailure.Protocol, StringTable.CachedString146());
                 memoryStream.Write(message.Payload, 0, message.Payload.Length);
-                WriteMessage(stream, CommandOkay, LocalId, num, null);
+                WriteMessage(stream, CommandOkay, LocalId, remoteId, null);
             }
             if (message.Command == CommandClose)
             {
                 // Echoes the close back. If the device's close carries remote id 0, the last id
                 // seen from OKAY or WRITE is used.
-                WriteMessage(stream, CommandClose, LocalId, (message.Arg0 != 0) ? message.Arg0 : num, null);
+                WriteMessage(stream, CommandClose, LocalId, (message.Arg0 != 0) ? message.Arg0 : remoteId, null);
                 return Encoding.UTF8.GetString(memoryStream.ToArray());
             }
             throw new AdbException(AdbFailure.Protocol, StringTable.CachedString147());
@@ -264,23 +258,23 @@ namespace AdbClient
 
         private static TcpClient Connect(string host, int port)
         {
-            TcpClient val = new TcpClient();
+            TcpClient client = new TcpClient();
             try
             {
-                IAsyncResult val2 = val.BeginConnect(host, port, null, null);
+                IAsyncResult connecting = client.BeginConnect(host, port, null, null);
                 // TcpClient has no connect timeout, so the async connect is waited on for 6 s; on
                 // timeout the catch below closes the socket.
-                if (!val2.AsyncWaitHandle.WaitOne(ConnectTimeoutMs))
+                if (!connecting.AsyncWaitHandle.WaitOne(ConnectTimeoutMs))
                     throw new AdbException(AdbFailure.Unreachable, StringTable.CachedString148() + port + StringTable.CachedString149());
-                val.EndConnect(val2);
-                val.NoDelay = true;
-                return val;
+                client.EndConnect(connecting);
+                client.NoDelay = true;
+                return client;
             }
             catch (Exception)
             {
                 try
                 {
-                    val.Close();
+                    client.Close();
                 }
                 catch (Exception)
                 {
@@ -292,54 +286,53 @@ namespace AdbClient
         private static void WriteMessage(Stream stream, uint command, uint arg0, uint arg1, byte[] payload)
         {
             payload = payload ?? new byte[0];
-            uint num = 0u;
-            byte[] array;
+            uint checksum = 0u;
             // The checksum is the unsigned sum of the payload bytes, wrapping on overflow. Payload
             // 01 02 gives 3.
-            foreach (byte value in payload) num += (uint)value;
+            foreach (byte value in payload) checksum += value;
 
             // A 24-byte header holds six little-endian uints: command, arg0, arg1, length,
             // checksum and the magic (command XOR 0xFFFFFFFF).
-            array = new byte[checked(24 + payload.Length)];
-            WriteUInt32(array, 0, command);
-            WriteUInt32(array, 4, arg0);
-            WriteUInt32(array, 8, arg1);
-            WriteUInt32(array, 12, (uint)payload.Length);
-            WriteUInt32(array, 16, num);
-            WriteUInt32(array, 20, command ^ uint.MaxValue);
-            Buffer.BlockCopy(payload, 0, array, 24, payload.Length);
-            stream.Write(array, 0, array.Length);
+            byte[] message = new byte[checked(24 + payload.Length)];
+            WriteUInt32(message, 0, command);
+            WriteUInt32(message, 4, arg0);
+            WriteUInt32(message, 8, arg1);
+            WriteUInt32(message, 12, (uint)payload.Length);
+            WriteUInt32(message, 16, checksum);
+            WriteUInt32(message, 20, command ^ uint.MaxValue);
+            Buffer.BlockCopy(payload, 0, message, 24, payload.Length);
+            stream.Write(message, 0, message.Length);
             stream.Flush();
         }
 
         private static AdbMessage ReadMessage(Stream stream)
         {
-            byte[] array = ReadExactly(stream, 24);
-            AdbMessage val = new AdbMessage();
+            byte[] header = ReadExactly(stream, 24);
+            AdbMessage message = new AdbMessage();
             // BitConverter follows the machine's byte order, which matches the little-endian wire
             // format only on little-endian hosts.
-            val.Command = BitConverter.ToUInt32(array, 0);
-            val.Arg0 = BitConverter.ToUInt32(array, 4);
-            val.Arg1 = BitConverter.ToUInt32(array, 8);
-            uint num = BitConverter.ToUInt32(array, 12);
+            message.Command = BitConverter.ToUInt32(header, 0);
+            message.Arg0 = BitConverter.ToUInt32(header, 4);
+            message.Arg1 = BitConverter.ToUInt32(header, 8);
+            uint length = BitConverter.ToUInt32(header, 12);
             // The incoming checksum is not checked. The magic must match, and payloads are capped
             // at 1 MiB, which also keeps the int cast non-negative.
-            if (BitConverter.ToUInt32(array, 20) != (val.Command ^ uint.MaxValue) || num > 1048576)
+            if (BitConverter.ToUInt32(header, 20) != (message.Command ^ uint.MaxValue) || length > 1048576)
                 throw new AdbException(AdbFailure.Protocol, StringTable.CachedString150());
-            val.Payload = ReadExactly(stream, (int)num);
-            return val;
+            message.Payload = ReadExactly(stream, (int)length);
+            return message;
         }
 
         private static byte[] ReadExactly(Stream stream, int count)
         {
             byte[] buffer = new byte[count];
-            int num = 0;
-            while (num < count)
+            int offset = 0;
+            while (offset < count)
             {
-                int num2 = stream.Read(buffer, num, count - num);
-                if (num2 <= 0)
+                int read = stream.Read(buffer, offset, count - offset);
+                if (read <= 0)
                     throw new EndOfStreamException(StringTable.CachedString151());
-                num += num2;
+                offset += read;
             }
             return buffer;
         }
@@ -358,60 +351,60 @@ namespace AdbClient
             // save a different key.
             lock (KeyLock)
             {
-                string text = loadKey();
+                string storedKey = loadKey();
                 // The stored key is base64 of a DER PKCS#8 PrivateKeyInfo, the same format saveKey
                 // receives below.
-                if (!string.IsNullOrWhiteSpace(text))
-                    return (RsaPrivateCrtKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(text.Trim()));
-                Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator rsaKeyPairGenerator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+                if (!string.IsNullOrWhiteSpace(storedKey))
+                    return (RsaPrivateCrtKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(storedKey.Trim()));
+                RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
                 // 2048-bit RSA with exponent 65537. BuildPublicKey depends on a 256-byte modulus.
-                rsaKeyPairGenerator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537L), new SecureRandom(), 2048, 100));
-                AsymmetricCipherKeyPair val = rsaKeyPairGenerator.GenerateKeyPair();
-                saveKey(Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(val.Private).GetDerEncoded()));
-                return (RsaPrivateCrtKeyParameters)val.Private;
+                generator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537L), new SecureRandom(), 2048, 100));
+                AsymmetricCipherKeyPair keyPair = generator.GenerateKeyPair();
+                saveKey(Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.Private).GetDerEncoded()));
+                return (RsaPrivateCrtKeyParameters)keyPair.Private;
             }
         }
 
         private static byte[] SignToken(RsaPrivateCrtKeyParameters key, byte[] token)
         {
-            byte[] array = new byte[Sha1DigestInfoPrefix.Length + token.Length];
-            Buffer.BlockCopy(Sha1DigestInfoPrefix, 0, array, 0, Sha1DigestInfoPrefix.Length);
-            Buffer.BlockCopy(token, 0, array, Sha1DigestInfoPrefix.Length, token.Length);
+            byte[] digestInfo = new byte[Sha1DigestInfoPrefix.Length + token.Length];
+            Buffer.BlockCopy(Sha1DigestInfoPrefix, 0, digestInfo, 0, Sha1DigestInfoPrefix.Length);
+            Buffer.BlockCopy(token, 0, digestInfo, Sha1DigestInfoPrefix.Length, token.Length);
             // PKCS#1 v1.5 type-1 padding around the DigestInfo gives a standard RSA SHA-1
             // signature over the token.
             Pkcs1Encoding pkcs1Encoding = new Pkcs1Encoding(new RsaBlindedEngine());
             pkcs1Encoding.Init(true, new ParametersWithRandom(key, new SecureRandom()));
-            return pkcs1Encoding.ProcessBlock(array, 0, array.Length);
+            return pkcs1Encoding.ProcessBlock(digestInfo, 0, digestInfo.Length);
         }
 
         private static string BuildPublicKey(RsaPrivateCrtKeyParameters key, string name)
         {
             // Builds the 524-byte public key blob: word count 64, n0inv, modulus, R² mod n, then
             // the exponent. Numbers are little-endian, and the key name follows the base64.
-            BigInteger val = BigInteger.One.ShiftLeft(32);
+            BigInteger twoTo32 = BigInteger.One.ShiftLeft(32);
             BigInteger modulus = key.Modulus;
             // n0inv is -(n^-1) mod 2^32, taken from the modulus's low 32 bits, for Montgomery
             // multiplication.
-            uint num = (uint)val.Subtract(modulus.Mod(val).ModInverse(val)).LongValue;
+            uint n0inv = (uint)twoTo32.Subtract(modulus.Mod(twoTo32).ModInverse(twoTo32)).LongValue;
             // R = 2^2048, so R² = 2^4096 reduced mod n.
-            BigInteger val2 = BigInteger.One.ShiftLeft(4096).Mod(modulus);
-            byte[] array = new byte[524];
-            WriteUInt32(array, 0, 64u);
-            WriteUInt32(array, 4, num);
-            WriteBigIntegerLittleEndian(array, 8, 256, modulus);
-            WriteBigIntegerLittleEndian(array, 264, 256, val2);
-            WriteUInt32(array, 520, (uint)key.PublicExponent.IntValue);
-            return Convert.ToBase64String(array) + StringTable.CachedString62() + name;
+            BigInteger rSquared = BigInteger.One.ShiftLeft(4096).Mod(modulus);
+            byte[] blob = new byte[524];
+            WriteUInt32(blob, 0, 64u);
+            WriteUInt32(blob, 4, n0inv);
+            WriteBigIntegerLittleEndian(blob, 8, 256, modulus);
+            WriteBigIntegerLittleEndian(blob, 264, 256, rSquared);
+            WriteUInt32(blob, 520, (uint)key.PublicExponent.IntValue);
+            return Convert.ToBase64String(blob) + StringTable.CachedString62() + name;
         }
 
         private static void WriteBigIntegerLittleEndian(byte[] buffer, int offset, int length, BigInteger value)
         {
-            byte[] array = value.ToByteArrayUnsigned();
+            byte[] bytes = value.ToByteArrayUnsigned();
             // Reverses the big-endian bytes into little-endian order. Shorter values leave the
             // upper bytes zero; longer values are cut off at length.
-            for (int k = 0; k < array.Length && k < length; k++)
+            for (int k = 0; k < bytes.Length && k < length; k++)
             {
-                buffer[offset + k] = array[array.Length - 1 - k];
+                buffer[offset + k] = bytes[bytes.Length - 1 - k];
             }
         }
     }
