@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Resources;
 
@@ -190,9 +191,7 @@ namespace AdbClient
             // Known apps come first in table order, followed by the unknown ones sorted by their
             // derived Label. The sort is stable, so packages that share a label keep the order
             // they were enumerated in.
-            entries.AddRange(
-                System.Linq.Enumerable.OrderBy(others, (entry) => entry.Label, StringComparer.OrdinalIgnoreCase)
-            );
+            entries.AddRange(others.OrderBy(entry => entry.Label, StringComparer.OrdinalIgnoreCase));
             return entries;
         }
 
@@ -210,7 +209,7 @@ namespace AdbClient
                 // Bar".
                 if (segments[index].Length > 1 && !GenericSegments.Contains(segments[index]))
                 {
-                    return System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(
+                    return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(
                         segments[index].Replace('_', ' ').ToLowerInvariant());
                 }
             }
