@@ -146,11 +146,11 @@ namespace AdbClient
 
         internal static byte[] ReadLengthPrefixedBytes(Stream stream)
         {
-            ulong num = ReadVarint(stream);
+            ulong length = ReadVarint(stream);
             // Same 256 KiB cap as for inner fields; it also keeps the int cast below non-negative.
-            if (num > 262144UL)
+            if (length > 262144UL)
                 throw new InvalidDataException(StringTable.CachedString131());
-            return ReadExactly(stream, (int)num);
+            return ReadExactly(stream, (int)length);
         }
 
         private static void WriteVarint(Stream stream, ulong value)
@@ -167,35 +167,35 @@ namespace AdbClient
 
         private static ulong ReadVarint(Stream stream)
         {
-            ulong num = 0;
+            ulong value = 0;
             // A 64-bit value needs at most 10 groups of seven bits; an 11th continuation byte is
             // rejected.
             for (int i = 0; i < 10; i++)
             {
-                int num2 = stream.ReadByte();
-                if (num2 < 0)
+                int next = stream.ReadByte();
+                if (next < 0)
                     throw new EndOfStreamException(StringTable.CachedString132());
-                num |= (ulong)(num2 & 127) << (7 * i);
-                if ((num2 & 128) == 0)
-                    return num;
+                value |= (ulong)(next & 127) << (7 * i);
+                if ((next & 128) == 0)
+                    return value;
             }
             throw new InvalidDataException(StringTable.CachedString133());
         }
 
         private static byte[] ReadExactly(Stream stream, int count)
         {
-            byte[] array = new byte[count];
-            int num = 0;
-            while (num < count)
+            byte[] buffer = new byte[count];
+            int offset = 0;
+            while (offset < count)
             {
-                int num2 = stream.Read(array, num, count - num);
+                int read = stream.Read(buffer, offset, count - offset);
                 // Stream.Read returns 0 only at end of stream, so a short message throws instead
                 // of returning a partly filled array.
-                if (num2 <= 0)
+                if (read <= 0)
                     throw new EndOfStreamException(StringTable.CachedString134());
-                num += num2;
+                offset += read;
             }
-            return array;
+            return buffer;
         }
 
         private static void Skip(Stream stream, int count)
