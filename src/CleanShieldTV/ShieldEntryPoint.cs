@@ -7,7 +7,7 @@ using Resources;
 
 namespace CleanShieldTV
 {
-    // Driver entry point — Crestron calls ::CreateDriverControllerInstance(...)
+    // Driver entry point — Crestron calls CreateDriverControllerInstance(...)
     // when the device is added to a project.
     public sealed class ShieldEntryPoint : DriverAssemblyEntryPoint
     {
@@ -29,9 +29,8 @@ namespace CleanShieldTV
             // Building the entity needs the resources that were loaded from this assembly's type
             // just above, so that load has to happen first.
             var entity = new ShieldEntity(args, resources);
-            var controllerId = entity.ControllerId;
             var driverEntity = new ConfigurableDriverEntity(
-                controllerId, entity, entity.ConfigurationController);
+                entity.ControllerId, entity, entity.ConfigurationController);
 
             return new DispatchingDeviceController(driverEntity, args);
         }
